@@ -9,7 +9,7 @@ using Brass2.Plugins;
 
 namespace Brass2.Compiler
 {
-    public class Overseer
+    public partial class Overseer
     {
         #region --- Constructors ---
 
