@@ -75,6 +75,21 @@ namespace Brass2.Tests
         }
 
         [Fact]
+        public void LabelsAreDefinedAndSet ()
+        {
+            Build ("$ = 5\nfirst:\nsecond\n:first = 3\npage = :first\nvalue = first + second * 2\nfirst:\n" +
+                "inner = 2\n.module m\ninner = 1\n.endmodule");
+            Assert.Equal (5, Label ("first"));
+            Assert.Equal (5, Label ("second"));
+            Assert.Equal (3, Label ("page"));
+            Assert.Equal (15, Label ("value"));
+            Assert.Single (errors);
+            Assert.Equal ("Label 'first' already exists", errors [0].Message);
+            Assert.Equal (2, Label ("inner"));
+            Assert.Equal (1, Label ("minner"));
+        }
+
+        [Fact]
         public void ExpressionsAreEvaluated ()
         {
             overseer.RegisterUserFunction (new Twice ());

@@ -1027,7 +1027,8 @@ namespace Brass2.Compiler
                         }
                     }
 
-                    tokens [i].StringValue = token.StringValue;
+                    if (!(tokens [i] is LabelConstantToken))
+                        tokens [i].StringValue = token.StringValue;
                 }
             }
 
