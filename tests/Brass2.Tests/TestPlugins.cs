@@ -144,7 +144,8 @@ namespace Brass2.Tests
     }
 
     /// <summary>
-    /// .replay: builds what was recorded since .record alongside the main file.
+    /// .replay: builds what was recorded since .record alongside the main file;
+    /// .external builds it externally, in two passes of its own.
     /// </summary>
     public class Replay : TestDirective
     {
@@ -152,27 +153,17 @@ namespace Brass2.Tests
         {
         }
 
-        protected override object Execute (Overseer.ExpressionGroup[] expressions)
-        {
-            if (overseer.IsWorkingOnMainFile)
-                overseer.BuildAlongside (new Overseer.SourceSegment (overseer, overseer.StopRecording ()));
-            return expressions;
-        }
-    }
-
-    /// <summary>
-    /// .external: builds what was recorded since .record externally, in two passes of its own.
-    /// </summary>
-    public class External : TestDirective
-    {
-        public External (Assembly assembly, Overseer overseer) : base (assembly, overseer)
-        {
-        }
+        public override string[] Aliases { get { return new string[] { "external" }; } }
 
         protected override object Execute (Overseer.ExpressionGroup[] expressions)
         {
-            if (overseer.IsWorkingOnMainFile)
-                overseer.BuildExternally (new Overseer.SourceSegment (overseer, overseer.StopRecording ()));
+            if (overseer.IsWorkingOnMainFile) {
+                var segment = new Overseer.SourceSegment (overseer, overseer.StopRecording ());
+                if (expressions [0].Tokens [0].StringValue == ".external")
+                    overseer.BuildExternally (segment);
+                else
+                    overseer.BuildAlongside (segment);
+            }
             return expressions;
         }
     }
