@@ -138,9 +138,16 @@ namespace Brass2.Tests
         [Fact]
         public void RecordedCommandsAreBuiltAgain ()
         {
-            Build ("n = 0\n.record\nn += 1\n.replay\n.record\nn += 10\n.external");
+            double afterFirstPass = double.NaN;
+            overseer.EndFirstPass += (sender, e) => afterFirstPass = Label ("after");
+            Build ("n = 0\n.record\nn += 1\n.replay\n$ = 16\n.record\nn += 10\n.word $\n.external\nafter");
+            overseer.SetOutputFromIdentifier ("keep");
+
             Assert.Empty (errors);
             Assert.Equal (32, Label ("n"));
+            Assert.Equal (24, afterFirstPass);
+            Assert.Equal (24, Label ("after"));
+            Assert.Equal (new byte[] { 0x11, 1, 1, 0x11, 0x15, 1, 1, 0x15 }, Save () [0].Data.Skip (16).Take (8));
         }
 
         [Fact]

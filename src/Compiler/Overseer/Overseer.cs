@@ -1104,6 +1104,7 @@ namespace Brass2.Compiler
             var onState = IsOn;
             var writingState = IsWritingOutput;
             var oldPass = PassNumber;
+            var oldInstructionPointer = currentInstructionPointer.Value;
 
             passNumber = 1;
             isWritingOutput = false;
@@ -1111,6 +1112,7 @@ namespace Brass2.Compiler
 
             passNumber = 2;
             isWritingOutput = true;
+            currentInstructionPointer.Value = oldInstructionPointer;
             workingSegment.Build ();
 
 
@@ -1139,6 +1141,7 @@ namespace Brass2.Compiler
 
             passNumber = 1;
             isWritingOutput = false;
+            CurrentPage = new BinaryPage (0, 65536);
             currentInstructionPointer.Value = 0;
             currentInstructionPointer.Page = 0;
 
