@@ -63,6 +63,9 @@ namespace Brass2.Tests
             overseer.RemovePlugin (filename);
             Assert.Empty (overseer.GetPlugins<Plugin> ());
             Assert.Empty (overseer.LoadedPlugins);
+            Build (".dw 1");
+            overseer.SetOutputFromIdentifier ("keep");
+            Assert.Equal (new byte[] { 2, 1, 1, 2 }, Save () [0].Data.Take (4));
         }
 
         [Fact]

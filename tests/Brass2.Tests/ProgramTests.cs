@@ -28,9 +28,9 @@ namespace Brass2.Tests
         [Fact]
         public void SourceIsAssembledIntoABinary ()
         {
-            Assert.Equal (0, Main (".org $10\nstart:\n  jp end\n  ld hl, $\n  .db \"Hi\", 1\nend:\n  jr start"));
+            Assert.Equal (0, Main (".org $10\nstart:\n  jp end\n  ld hl, $\n  .db \"Hi\", 1\nend:\n  jr start\n  call (start)\n  .db (2)"));
             Assert.Equal ("", error.ToString ());
-            Assert.Equal (new byte[] { 0xC3, 0x19, 0x00, 0x21, 0x13, 0x00, 0x48, 0x69, 0x01, 0x18, 0xF5 },
+            Assert.Equal (new byte[] { 0xC3, 0x19, 0x00, 0x21, 0x13, 0x00, 0x48, 0x69, 0x01, 0x18, 0xF5, 0xCD, 0x10, 0x00, 0x02 },
                 File.ReadAllBytes (Path.Combine (directory, "out.bin")));
         }
 

@@ -60,8 +60,16 @@ namespace Brass2.Compiler
 
             List<Plugin> list;
             if (assemblyToPluginMap.TryGetValue (filename, out list)) {
-                foreach (Plugin plugin in list)
+                foreach (Plugin plugin in list) {
                     plugins.Remove (plugin);
+                    ByteTransformers.Remove (plugin as ByteTransformer);
+                    foreach (var entry in new List<KeyValuePair<string, Directive>> (directivePlugins))
+                        if (entry.Value == plugin)
+                            directivePlugins.Remove (entry.Key);
+                    foreach (var entry in new List<KeyValuePair<string, Function>> (Functions))
+                        if (entry.Value == plugin)
+                            Functions.Remove (entry.Key);
+                }
 
                 assemblyToPluginMap.Remove (filename);
 
@@ -390,6 +398,11 @@ namespace Brass2.Compiler
                             case PunctuationToken.PunctuationType.LineBreak:
                                 buffer.Enqueue (i - 1);
                                 buffer.Enqueue (i);
+                                break;
+                            case PunctuationToken.PunctuationType.OpenParenthesis:
+                                // Split before a ( that follows a constant or directive, as a constant would be
+                                if (i > 0 && !tokens [i - 1].ConstantCanFollow)
+                                    buffer.Enqueue (i - 1);
                                 break;
                         }
                         break;
@@ -1003,7 +1016,7 @@ namespace Brass2.Compiler
                 if (token.Type == TokenType.Constant) {
                     double val;
 
-                    if (i < tokens.Count - 1 && tokens[i+1].Type == TokenType.Punctuation && ((PunctuationToken)tokens[i+1]).Punctuation == PunctuationToken.PunctuationType.OpenParenthesis) {
+                    if (i < tokens.Count - 1 && tokens[i+1].StartCharacterIndex == token.StartCharacterIndex + token.StringValue.Length && tokens[i+1].Type == TokenType.Punctuation && ((PunctuationToken)tokens[i+1]).Punctuation == PunctuationToken.PunctuationType.OpenParenthesis) {
                         tokens[i] = new FunctionConstantToken (token.StartCharacterIndex, containingLine);
                     }
                     else if (TryParseNumber (token.StringValue, out val)) {
