@@ -1460,18 +1460,18 @@ namespace Brass2.Compiler
                 get { return false; }
             }
 
-            private Exception wobbly {
+            private Exception invalidConstantError {
                 get { return new AssemblyErrorException ("Invalid characters in label name or numeric constant '" + StringValue + "'.", ErrorType.Error, this); }
             }
 
             public virtual double ValueDouble {
-                get { throw wobbly; }
-                set { throw wobbly; }
+                get { throw invalidConstantError; }
+                set { throw invalidConstantError; }
             }
 
             public virtual long ValueLong {
-                get { throw wobbly; }
-                set { throw wobbly; }
+                get { throw invalidConstantError; }
+                set { throw invalidConstantError; }
             }
         }
 
@@ -1904,7 +1904,7 @@ namespace Brass2.Compiler
                         bool gotLabel = false;
 
                         try {
-                            var blah = constant.ValueDouble;
+                            _ = constant.ValueDouble;
                             gotLabel = true;
                         } catch {
                         }
