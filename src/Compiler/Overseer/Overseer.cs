@@ -74,16 +74,13 @@ namespace Brass2.Compiler
                 assemblyToPluginMap.Remove (filename);
 
                 var assembliesToRemove = new List<Assembly> ();
-                Assembly assembly;
 
-                foreach (Assembly a in pluginAssemblies) {
-                    assembly = a;
+                foreach (Assembly assembly in pluginAssemblies) {
                     if (assembly.Location == filename)
                         assembliesToRemove.Add (assembly);
                 }
 
-                foreach (Assembly a in assembliesToRemove) {
-                    assembly = a;
+                foreach (Assembly assembly in assembliesToRemove) {
                     pluginAssemblies.Remove (assembly);
                 }
             }
@@ -101,10 +98,8 @@ namespace Brass2.Compiler
                 }
                 else {
                     foreach (string directory in pluginDirectories) {
-                        var dir = directory;
-
-                        if (File.Exists (Path.Combine (dir, filename))) {
-                            filename = Path.Combine (dir, filename);
+                        if (File.Exists (Path.Combine (directory, filename))) {
+                            filename = Path.Combine (directory, filename);
                             break;
                         }
                     }
@@ -142,8 +137,7 @@ namespace Brass2.Compiler
 
                         if (directive.Aliases != null)
                             foreach (var alias in directive.Aliases) {
-                                var ident = alias;
-                                directiveNames.Add (ident.ToLowerInvariant ());
+                                directiveNames.Add (alias.ToLowerInvariant ());
                             }
 
                         foreach (var directiveName in directiveNames) {
@@ -881,7 +875,7 @@ namespace Brass2.Compiler
                 char character = source [currentCharacterIndex];
 
                 if (inComment) {
-                    ((CommentToken)currentToken).StringValue += character;
+                    currentToken.StringValue += character;
                     continue;
                 } else if (inString) {
                     currentToken.StringValue += character;
@@ -1656,10 +1650,8 @@ namespace Brass2.Compiler
                         throw new ArithmeticException ("Empty string has no value");
 
                     double result = 0.0;
-                    char c;
 
-                    foreach (char item in escapedStringValue) {
-                        c = item;
+                    foreach (char c in escapedStringValue) {
                         result *= 256.0;
                         result += c;
                     }
@@ -2048,7 +2040,7 @@ namespace Brass2.Compiler
                             result = arg2;
                             break;
                         default:
-                            staticThis.OnAssemblerError (new AssemblerErrorEventArgs (ErrorType.Error, opNode.Value, String.Format ("Invalid use of {0} operator", ((OperatorToken)opNode.Value).Operator)));
+                            staticThis.OnAssemblerError (new AssemblerErrorEventArgs (ErrorType.Error, opNode.Value, String.Format ("Invalid use of {0} operator", op.Operator)));
                             hadException = true;
                             break;
                     }
